@@ -1,0 +1,152 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Diagnostics;
+
+/// <summary>
+/// The numeric values are not used by the shown code; each exported proc picks its member directly.
+/// </summary>
+public enum MATCH_ACTION
+{
+    MATCH_ACTION_FORMAT = 1,
+    MATCH_ACTION_SPLIT = 2,
+    MATCH_ACTION_REPLACE = 3,
+    MATCH_ACTION_MATCH = 4
+}
+
+unsafe class Module
+{
+    public static UInt32 __GetXpVersion()
+    {
+        // The major version sits in the top byte, so 7 << 24 reports version 7 with the lower
+        // bytes left at zero.
+        return (7 << 24);
+    }
+
+
+    // exported xp_regex_... procs, so SQL Server can find and call them
+    public static unsafe int xp_regex_format(srv_proc* pSrvProc)
+    {
+        return MainRegexHandler(pSrvProc, MATCH_ACTION.MATCH_ACTION_FORMAT);
+    }
+    public static unsafe int xp_regex_split(srv_proc* pSrvProc)
+    {
+        return MainRegexHandler(pSrvProc, MATCH_ACTION.MATCH_ACTION_SPLIT);
+    }
+    public static unsafe int xp_regex_replace(srv_proc* pSrvProc)
+    {
+        return MainRegexHandler(pSrvProc, MATCH_ACTION.MATCH_ACTION_REPLACE);
+    }
+    public static unsafe int xp_regex_match(srv_proc* pSrvProc)
+    {
+        return MainRegexHandler(pSrvProc, MATCH_ACTION.MATCH_ACTION_MATCH);
+    }
+
+
+    /// <summary>
+    /// Every exported proc runs through here, so any exception becomes a SQL error message instead
+    /// of escaping into the server.
+    /// </summary>
+    public static unsafe int MainRegexHandler(srv_proc* pSrvProc, MATCH_ACTION action)
+    {
+        CProcessor processor = null;
+        sbyte* pMessage;
+        int retval;
+
+        try
+        {
+            // create a processor based on what action to take
+            CPerfCounters.totalCallsCounter.Increment();
+            // Counting happens before a processor exists, so calls that fail on bad parameters are
+            // still counted.
+            CPerfCounters.totalCallsPerSecCounter.Increment();
+            switch (action)
+            {
+                case MATCH_ACTION.MATCH_ACTION_FORMAT:
+                    processor = new CFormatProcessor(pSrvProc);
+                    break;
+                case MATCH_ACTION.MATCH_ACTION_SPLIT:
+                    processor = new CSplitProcessor(pSrvProc);
+                    break;
+                case MATCH_ACTION.MATCH_ACTION_REPLACE:
+                    processor = new CReplaceProcessor(pSrvProc);
+                    break;
+                case MATCH_ACTION.MATCH_ACTION_MATCH:
+                    processor = new CMatchProcessor(pSrvProc);
+                    break;
+            }
+            // ok, do the work...
+            processor.Process();
+            // finish up
+            srv_senddone(pSrvProc, 0x01, 0, 0);
+            retval = 0;
+        }
+        catch(Exception e)
+        {
+            // return any exceptions as a SQL message to be printed
+            string error = String.Format("An exception occurred: {0}", e.Message);
+
+            // srv_sendmsg takes an unmanaged ANSI pointer, so the managed text is copied to the
+            // global heap first.
+            IntPtr pError = Marshal.StringToHGlobalAnsi(error);
+            pMessage = (sbyte*)(pError.ToPointer());
+            // Error number 20001 at severity 16 reaches the client as an error; the -1 length
+            // marks the text as null-terminated.
+            srv_sendmsg(
+                pSrvProc,
+                2,
+                20001,
+                16,
+                1,
+                null,
+                0,
+                0,
+                pMessage,
+                -1);
+
+            // indicate that the proc failed
+            srv_senddone(pSrvProc, 0x03, 0, 0);
+
+            // Freed only after both sends, since srv_sendmsg reads the text through pMessage.
+            IntPtr p = new IntPtr(pMessage);
+            Marshal.FreeHGlobal(p);
+
+            retval = 1;
+        }
+
+        return retval;
+    }
+
+    /// <summary>
+    /// Parameter indexes passed to these opends60 calls are 1-based.
+    /// </summary>
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_sendmsg(srv_proc* p0, int p1, int p2, byte p3, byte p4, sbyte* p5, int p6, ushort p7, sbyte* p8, int p9);
+
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_senddone(srv_proc* p0, ushort p1, ushort p2, int p3);
+
+    [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int HeapFree(void* p0, uint p1, void * p2);
+
+    [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern void * GetProcessHeap();
+
+    [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern void *HeapAlloc(void* p0, uint p1, uint p2);
+
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_paraminfo(srv_proc* p0, int p1, byte* p2, uint* p3, uint* p4, byte* p5, int* p6);
+
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_paramsetoutput(srv_proc* p0, int p1, byte* p2, uint p3, int p4);
+
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_rpcparams(srv_proc* p0);
+
+    [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int srv_paramstatus(srv_proc* p0, int p1);
+
+    [DllImport("ntdll.dll"), SuppressUnmanagedCodeSecurity()]
+    public static unsafe extern int a(void* p0, uint p1, void* p2);
+}

@@ -1,0 +1,79 @@
+using System;
+using System.Security;
+using System.Runtime.InteropServices;
+
+public class CParameter 
+{
+    private String m_string;
+
+    /// <summary>
+    /// Null is a valid result, standing for a SQL NULL argument.
+    /// </summary>
+    public virtual String GetString() { return m_string; }
+    protected CParameter() { m_string = null; }
+    protected void SetString(String string1) { m_string = string1; }
+}
+
+
+public class CNullParameter : CParameter
+{
+    public CNullParameter() { SetString(null); }
+}
+
+public class CAnsiParameter : CParameter
+{
+    private CAnsiParameter() { }
+
+    public unsafe CAnsiParameter(byte* pData, uint cbLength)
+    {
+        unsafe
+        {
+            IntPtr p = new IntPtr((void*)pData);
+            // cbLength is a byte count, which for ANSI text equals the character count.
+            SetString(Marshal.PtrToStringAnsi(p, (int)cbLength));
+        }
+    }
+}
+
+public class CUnicodeParameter : CParameter
+{
+    private CUnicodeParameter() { }
+
+    public unsafe CUnicodeParameter(byte* pData, uint cbLength)
+    {
+        unsafe
+        {
+            IntPtr p = new IntPtr((void*)pData);
+            // The byte count is halved because each UTF-16 character takes two bytes; an odd
+            // trailing byte is dropped.
+            SetString(Marshal.PtrToStringUni(p, (int)cbLength >> 1));
+        }
+    }
+}
+
+public class CIntParameter : CParameter
+{
+    private int m_value;
+
+    private CIntParameter() { }
+
+    public unsafe CIntParameter(byte* pData)
+    {
+        unsafe
+        {
+            // pData must point at four readable bytes holding the value in native byte order.
+            m_value = *(int*)(pData);
+        }
+    }
+
+    public int GetInt() { return m_value; }
+
+    /// <summary>
+    /// Lets an INT argument be used wherever a string is expected, such as the pattern or
+    /// replacement.
+    /// </summary>
+    public override String GetString()
+    {
+        return m_value.ToString();
+    }
+}
