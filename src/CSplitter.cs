@@ -17,6 +17,7 @@ public class CSplitter
     {
         s_cache = new Hashtable(CACHE_SIZE);
         s_queue = new Queue(CACHE_SIZE);
+        CPerfCounters.cacheCreateCounter.Increment();
     }
 
     public static String Split(String input, Regex regex, int index)
@@ -26,9 +27,8 @@ public class CSplitter
             return null;
         }
 
-        // The key joins input and pattern with no separator, so different pairs whose joined text
-        // matches share one entry.
-        string key = input + regex.ToString();
+        // The input's length in front tells input and pattern apart, so no two pairs share a key.
+        string key = input?.Length + ":" + input + regex.ToString();
         String[] splitArray = null;
             
         // Hashtable and Queue are shared by every call, so lookup, insert and eviction happen

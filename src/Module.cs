@@ -14,7 +14,12 @@ public enum MATCH_ACTION
     MATCH_ACTION_MATCH = 4
 }
 
-unsafe class Module
+/// <summary>
+/// The server's handle for one call; this code only passes it on to opends60.
+/// </summary>
+public struct srv_proc { }
+
+public unsafe class Module
 {
     public static UInt32 __GetXpVersion()
     {
