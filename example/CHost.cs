@@ -57,7 +57,7 @@ public unsafe class CHost
         }
     }
 
-    public static bool IsUnicode(String arg)
+    private static bool IsUnicode(String arg)
     {
         return arg.Length >= 3 && arg.StartsWith("N'") && arg.EndsWith("'");
     }
