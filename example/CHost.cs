@@ -90,15 +90,16 @@ public unsafe class CHost
 
         Module.srv_paraminfo(m_pSrvProc, m_paramCount, &type, &maxLen, &actualLen, null, &isNull);
 
+        if (0 != isNull)
+        {
+            return null;
+        }
+
         byte[] data = new byte[actualLen + 1];
 
         fixed (byte* pData = data)
         {
             Module.srv_paraminfo(m_pSrvProc, m_paramCount, &type, &maxLen, &actualLen, pData, &isNull);
-            if (0 != isNull)
-            {
-                return null;
-            }
             if (0xE7 == type)
             {
                 return new CUnicodeParameter(pData, actualLen).GetString();
