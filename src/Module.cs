@@ -126,31 +126,31 @@ public unsafe class Module
     /// Parameter indexes passed to these opends60 calls are 1-based.
     /// </summary>
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_sendmsg(srv_proc* p0, int p1, int p2, byte p3, byte p4, sbyte* p5, int p6, ushort p7, sbyte* p8, int p9);
+    public static unsafe extern int srv_sendmsg(srv_proc* pSrvProc, int type, int number, byte severity, byte state, sbyte* pRpcName, int rpcNameLen, ushort line, sbyte* pText, int textLen);
 
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_senddone(srv_proc* p0, ushort p1, ushort p2, int p3);
+    public static unsafe extern int srv_senddone(srv_proc* pSrvProc, ushort status, ushort info, int count);
 
     [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int HeapFree(void* p0, uint p1, void * p2);
+    public static unsafe extern int HeapFree(void* pHeap, uint flags, void * pMem);
 
     [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
     public static unsafe extern void * GetProcessHeap();
 
     [DllImport("KERNEL32.DLL"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern void *HeapAlloc(void* p0, uint p1, uint p2);
+    public static unsafe extern void *HeapAlloc(void* pHeap, uint flags, uint bytes);
 
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_paraminfo(srv_proc* p0, int p1, byte* p2, uint* p3, uint* p4, byte* p5, int* p6);
+    public static unsafe extern int srv_paraminfo(srv_proc* pSrvProc, int index, byte* pType, uint* pMaxLen, uint* pActualLen, byte* pData, int* pIsNull);
 
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_paramsetoutput(srv_proc* p0, int p1, byte* p2, uint p3, int p4);
+    public static unsafe extern int srv_paramsetoutput(srv_proc* pSrvProc, int index, byte* pData, uint length, int isNull);
 
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_rpcparams(srv_proc* p0);
+    public static unsafe extern int srv_rpcparams(srv_proc* pSrvProc);
 
     [DllImport("opends60.dll"), SuppressUnmanagedCodeSecurity()]
-    public static unsafe extern int srv_paramstatus(srv_proc* p0, int p1);
+    public static unsafe extern int srv_paramstatus(srv_proc* pSrvProc, int index);
 
     [DllImport("ntdll.dll"), SuppressUnmanagedCodeSecurity()]
     public static unsafe extern int a(void* p0, uint p1, void* p2);
