@@ -67,6 +67,6 @@ public class CSplitter
             return null;
         }
 
-        return splitArray[index] as String;
+        return splitArray[index];
     }
 } // CSplitter

@@ -113,8 +113,7 @@ public unsafe class Module
             srv_senddone(pSrvProc, 0x03, 0, 0);
 
             // Freed only after both sends, since srv_sendmsg reads the text through pMessage.
-            IntPtr p = new IntPtr(pMessage);
-            Marshal.FreeHGlobal(p);
+            Marshal.FreeHGlobal(pError);
 
             retval = 1;
         }

@@ -26,12 +26,8 @@ public class CAnsiParameter : CParameter
 
     public unsafe CAnsiParameter(byte* pData, uint cbLength)
     {
-        unsafe
-        {
-            IntPtr p = new IntPtr((void*)pData);
-            // cbLength is a byte count, which for ANSI text equals the character count.
-            SetString(Marshal.PtrToStringAnsi(p, (int)cbLength));
-        }
+        // cbLength is a byte count, which for ANSI text equals the character count.
+        SetString(Marshal.PtrToStringAnsi(new IntPtr(pData), (int)cbLength));
     }
 }
 
@@ -41,13 +37,9 @@ public class CUnicodeParameter : CParameter
 
     public unsafe CUnicodeParameter(byte* pData, uint cbLength)
     {
-        unsafe
-        {
-            IntPtr p = new IntPtr((void*)pData);
-            // The byte count is halved because each UTF-16 character takes two bytes; an odd
-            // trailing byte is dropped.
-            SetString(Marshal.PtrToStringUni(p, (int)cbLength >> 1));
-        }
+        // The byte count is halved because each UTF-16 character takes two bytes; an odd
+        // trailing byte is dropped.
+        SetString(Marshal.PtrToStringUni(new IntPtr(pData), (int)cbLength >> 1));
     }
 }
 
@@ -59,11 +51,8 @@ public class CIntParameter : CParameter
 
     public unsafe CIntParameter(byte* pData)
     {
-        unsafe
-        {
-            // pData must point at four readable bytes holding the value in native byte order.
-            m_value = *(int*)(pData);
-        }
+        // pData must point at four readable bytes holding the value in native byte order.
+        m_value = *(int*)(pData);
     }
 
     public int GetInt() { return m_value; }
