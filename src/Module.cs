@@ -4,7 +4,7 @@ using System.Security;
 using System.Diagnostics;
 
 /// <summary>
-/// The numeric values are not used by the shown code; each exported proc picks its member directly.
+/// The numeric values are not used; each exported proc picks its member directly.
 /// </summary>
 public enum MATCH_ACTION
 {

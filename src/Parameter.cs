@@ -11,7 +11,7 @@ public class CParameter
     /// </summary>
     public virtual String GetString() { return m_string; }
     protected CParameter() { m_string = null; }
-    protected void SetString(String string1) { m_string = string1; }
+    protected void SetString(String value) { m_string = value; }
 }
 
 
